@@ -226,10 +226,13 @@ namespace CompetitionResults.Pages
 
 		protected override async Task OnInitializedAsync()
 		{
-			// Create Administration Role ==========================================
-			if (await _RoleManager.FindByNameAsync(ADMINISTRATION_ROLE) == null)
+			// Create Administration, Manager and User Roles ==========================================
+			foreach (var role in new[] { ADMINISTRATION_ROLE, MANAGER_ROLE, USER_ROLE })
 			{
-				await _RoleManager.CreateAsync(new IdentityRole(ADMINISTRATION_ROLE));
+				if (await _RoleManager.FindByNameAsync(role) == null)
+				{
+					await _RoleManager.CreateAsync(new IdentityRole(role));
+				}
 			}
 
 			// Add Administrator ADMIN ============================================= 
