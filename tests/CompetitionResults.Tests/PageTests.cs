@@ -82,7 +82,7 @@ namespace CompetitionResults.Tests
             cut.Find("button[type=submit]").Click();
             cut.WaitForAssertion(() => Assert.Equal("Kids", cut.Find("tbody td").TextContent));
 
-            cut.InvokeAsync(() => State.SelectedCompetitionId = cup.Id);
+            await cut.InvokeAsync(() => State.SelectedCompetitionId = cup.Id);
             cut.WaitForAssertion(() => Assert.Contains("Veterans", cut.Find("tbody").TextContent));
             Assert.DoesNotContain("Kids", cut.Find("tbody").TextContent);
         }
