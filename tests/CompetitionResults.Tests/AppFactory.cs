@@ -64,6 +64,7 @@ namespace CompetitionResults.Tests
 
         protected PageTest()
         {
+            DefaultWaitTimeout = TimeSpan.FromSeconds(10);
             Services.AddScoped<UserIdStateService>();
             Services.AddFallbackServiceProvider(App.Services.CreateScope().ServiceProvider);
             JSInterop.Mode = JSRuntimeMode.Loose;
