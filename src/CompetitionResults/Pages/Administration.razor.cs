@@ -252,17 +252,17 @@ namespace CompetitionResults.Pages
 			if (CurrentUser.IsInRole(ADMINISTRATION_ROLE)) {
 				Options = new List<string>() { "Viewer", "User", "Manager", "Admin" };
 			}
-			if (CurrentUser.IsInRole(MANAGER_ROLE)) {
+			else if (CurrentUser.IsInRole(MANAGER_ROLE)) {
 				Options = new List<string>() { "Viewer", "User", "Manager" };
 			}
-			if (CurrentUser.IsInRole(USER_ROLE)) {
+			else if (CurrentUser.IsInRole(USER_ROLE)) {
 				Options = new List<string>() { "Viewer", "User" };
 			}
 
-			GetUsers();
+			await GetUsers();
 		}
 
-		public async void GetUsers()
+		public async Task GetUsers()
 		{
 			strError = "";
 			ColUsers = new List<ApplicationUser>();
@@ -282,7 +282,7 @@ namespace CompetitionResults.Pages
 			}
 			
 			//MANAGER - ALL USERS (EXCEPT ROLE ADMINISTRATION)
-			if (CurrentUser.IsInRole(MANAGER_ROLE))
+			else if (CurrentUser.IsInRole(MANAGER_ROLE))
 			{
 				var Admins = (from admins in await _UserManager.GetUsersInRoleAsync(ADMINISTRATION_ROLE) select admins.Id);
 				var users = from u in _UserManager.Users
@@ -304,7 +304,7 @@ namespace CompetitionResults.Pages
 			}
 
 			//USER - ONLY HIMSELF
-			if (CurrentUser.IsInRole(USER_ROLE))
+			else if (CurrentUser.IsInRole(USER_ROLE))
 			{
 				var users = from u in _UserManager.Users
 							where u.UserName == CurrentUser.Identity.Name
@@ -327,6 +327,7 @@ namespace CompetitionResults.Pages
 			objUser = new ApplicationUser();
 			objUser.PasswordHash = "*****";
 			objUser.Id = "";
+			CurrentUserRole = USER_ROLE;
 			ShowPopup = true;
 		}
 		private async Task SaveUser()
@@ -340,7 +341,12 @@ namespace CompetitionResults.Pages
 				{
 					user = await _UserManager.FindByIdAsync(objUser.Id);
 					user.Email = objUser.Email;
-					await _UserManager.UpdateAsync(user);
+					var updateResult = await _UserManager.UpdateAsync(user);
+					if (!updateResult.Succeeded)
+					{
+						strError = updateResult.Errors.FirstOrDefault()?.Description ?? "Update error";
+						return;
+					}
 					// CHANGE PASSWORD - PASSWORD IS NOT '*****'
 					if (objUser.PasswordHash != "*****")
 					{
@@ -419,7 +425,7 @@ namespace CompetitionResults.Pages
 				}
 
 				ShowPopup = false;
-				GetUsers();
+				await GetUsers();
 			}
 			catch (Exception ex)
 			{
@@ -438,11 +444,14 @@ namespace CompetitionResults.Pages
 				if (await _UserManager.IsInRoleAsync(user, ADMINISTRATION_ROLE)) {
 					CurrentUserRole = ADMINISTRATION_ROLE;
 				}
-				if (await _UserManager.IsInRoleAsync(user, MANAGER_ROLE)) {
+				else if (await _UserManager.IsInRoleAsync(user, MANAGER_ROLE)) {
 					CurrentUserRole = MANAGER_ROLE;
 				}
-				if (await _UserManager.IsInRoleAsync(user, USER_ROLE)) {
+				else if (await _UserManager.IsInRoleAsync(user, USER_ROLE)) {
 					CurrentUserRole = USER_ROLE;
+				}
+				else {
+					CurrentUserRole = "Viewer";
 				}
 				
 			}
@@ -457,7 +466,7 @@ namespace CompetitionResults.Pages
 			{
 				await _UserManager.DeleteAsync(user);
 			}
-			GetUsers();
+			await GetUsers();
 		}
 		private void ClosePopup()
 		{

@@ -29,7 +29,7 @@ namespace CompetitionResults.Pages
 
         private ThrowerRegistrationModal? throwerRegistrationModal = null!;
 
-        private List<Thrower>? throwers = [];
+        private List<Thrower>? throwers = null;
         private Dictionary<string, int> categoriesDict = [];
         private int countryCount = 0;
         private List<string> countryFlags = [];
@@ -244,9 +244,9 @@ namespace CompetitionResults.Pages
                 categoriesDict.Add(category.Name, throwers.Count(t => t.CategoryId == category.Id));
             }
 
-            // Grouping is case-sensitive, so "CZ" and "cz" count as two countries here, while the
-            // flag list below lowercases and merges them into one flag.
-            countryCount = throwers.GroupBy(t => t.Nationality).Count();
+            // Grouping ignores case, so "CZ" and "cz" count as one country, as they give one flag
+            // in the list below.
+            countryCount = throwers.GroupBy(t => t.Nationality.ToLowerInvariant()).Count();
             countryFlags = throwers.GroupBy(t => t.Nationality).Select(g => g.Key.ToLowerInvariant()).Distinct().ToList();
             campersCount = throwers.Count(t => t.IsCampingOnSite == true);
             // Throwers without a T-shirt size are left out of the counts rather than listed under
@@ -298,7 +298,7 @@ namespace CompetitionResults.Pages
         /// Setting SelectedCompetitionId is expected to raise OnCompetitionChanged, which reloads
         /// data; nothing here calls LoadData directly.
         /// </summary>
-        private async void OnSelectionChange(ChangeEventArgs e)
+        private async Task OnSelectionChange(ChangeEventArgs e)
         {
             // selection via combobox
             var competitionId = int.Parse(e.Value!.ToString()!);

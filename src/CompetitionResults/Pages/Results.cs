@@ -39,6 +39,7 @@ namespace CompetitionResults.Pages
 		private List<Discipline> disciplines;
 
 		private HubConnection _hubConnection;
+		private readonly SemaphoreSlim loadLock = new(1, 1);
 		int selectedDisciplineId;
 		int selectedCategoryId;
 
@@ -132,12 +133,12 @@ namespace CompetitionResults.Pages
 				}
 				builder.CloseElement();
 			}
-			else if (MaxResultsCount() > 0)
+			else if (resultsOverallDictionary.GetValueOrDefault(0)?.Count > 0)
 			{
 				builder.AddMarkupContent(32, "<h3 class=\"mb-1 p-0\">Total winner</h3>");
 				builder.OpenElement(33, "div");
 				builder.AddAttribute(34, "class", "d-flex flex-wrap");
-				for (int i = 0; i < MaxResultsCount(); i++)
+				for (int i = 0; i < resultsOverallDictionary[0].Count; i++)
 				{
 					// selectedDisciplineId is always 0 in this branch, so this reads the total
 					// list stored under key 0.
@@ -268,28 +269,37 @@ namespace CompetitionResults.Pages
 		/// </summary>
 		private async void LoadScores()
 		{
-			categories = await CategoryService.GetAllCategoriesAsync(CompetitionState.SelectedCompetitionId);
-			disciplines = await DisciplineService.GetAllDisciplinesAsync(CompetitionState.SelectedCompetitionId);
-
-			foreach (var category in categories)
+			// Loads run one at a time, so a hub message and a competition change that come
+			// together do not interleave, and a load waits for the one before it to be written.
+			await loadLock.WaitAsync();
+			try
 			{
-				foreach (var discipline in disciplines.Where(d => d.IsDividedToCategories))
+				categories = await CategoryService.GetAllCategoriesAsync(CompetitionState.SelectedCompetitionId);
+				disciplines = await DisciplineService.GetAllDisciplinesAsync(CompetitionState.SelectedCompetitionId);
+
+				foreach (var category in categories)
 				{
-					// Every category is paired with every category-split discipline.
-					// MaxResultsCount(int) relies on each such pair being present here.
-					resultsDictionary[(category.Id, discipline.Id)] = await ResultsService.GetResultsByCategoryAndDisciplineAsync(category.Id, discipline.Id, CompetitionState.SelectedCompetitionId);
+					foreach (var discipline in disciplines.Where(d => d.IsDividedToCategories))
+					{
+						// Every category is paired with every category-split discipline.
+						resultsDictionary[(category.Id, discipline.Id)] = await ResultsService.GetResultsByCategoryAndDisciplineAsync(category.Id, discipline.Id, CompetitionState.SelectedCompetitionId);
+					}
 				}
-			}
 
-			foreach (var discipline in disciplines.Where(d => !d.IsDividedToCategories))
+				foreach (var discipline in disciplines.Where(d => !d.IsDividedToCategories))
+				{
+					resultsOverallDictionary[discipline.Id] = await ResultsService.GetResultsByDisciplineAsync(discipline.Id, CompetitionState.SelectedCompetitionId);
+				}
+				// Key 0 holds the overall total ranking. ShowResults(0, 0) and the default view read
+				// it from this key.
+				resultsOverallDictionary[0] = await ResultsService.GetResultsTotalAsync(CompetitionState.SelectedCompetitionId);
+
+				StateHasChanged();
+			}
+			finally
 			{
-				resultsOverallDictionary[discipline.Id] = await ResultsService.GetResultsByDisciplineAsync(discipline.Id, CompetitionState.SelectedCompetitionId);
+				loadLock.Release();
 			}
-			// Key 0 holds the overall total ranking. ShowResults(0, 0) and the default view read
-			// it from this key.
-			resultsOverallDictionary[0] = await ResultsService.GetResultsTotalAsync(CompetitionState.SelectedCompetitionId);
-
-			StateHasChanged();
 		}
 
 		private string GetResultNameForDiscipline(int categoryId, int disciplineId, int position)
@@ -333,9 +343,9 @@ namespace CompetitionResults.Pages
 			int maxCount = 0;
 			foreach (var discipline in disciplines.Where(d => d.IsDividedToCategories))
 			{
-				// This uses the indexer, not TryGetValue. Every (category, split discipline) pair
-				// must already be loaded, or this throws KeyNotFoundException.
-				var count = resultsDictionary[(categoryId, discipline.Id)].Count;
+				// A pair that is not loaded yet, or a category of another competition, counts as
+				// empty.
+				var count = resultsDictionary.TryGetValue((categoryId, discipline.Id), out var results) ? results.Count : 0;
 				if (count > maxCount)
 				{
 					maxCount = count;
@@ -379,9 +389,9 @@ namespace CompetitionResults.Pages
 			int maxCount = 0;
 			foreach (var discipline in disciplines.Where(d => !d.IsDividedToCategories))
 			{
-				// Like the per-category version, this needs every unsplit discipline loaded into
-				// resultsOverallDictionary. Key 0 is not counted here.
-				var count = resultsOverallDictionary[discipline.Id].Count;
+				// Like the per-category version, a discipline that is not loaded yet counts as
+				// empty. Key 0 is not counted here.
+				var count = resultsOverallDictionary.TryGetValue(discipline.Id, out var results) ? results.Count : 0;
 				if (count > maxCount)
 				{
 					maxCount = count;

@@ -32,6 +32,7 @@ public class ResultsList : ComponentBase, IAsyncDisposable {
 	private List<Category> categories;
 	private List<Discipline> disciplines;
     private HubConnection _hubConnection;
+    private readonly SemaphoreSlim loadLock = new(1, 1);
 
     /// <summary>
     /// Keyed by (category, discipline) for disciplines split into categories. Entries are
@@ -170,9 +171,9 @@ public class ResultsList : ComponentBase, IAsyncDisposable {
         builder.CloseRegion();
 
         builder.OpenElement(10, "tbody");
-        // The row count comes only from the disciplines, not from the total at key 0, so total
-        // rows beyond that count are not shown.
-        for (int position = 0; position < MaxResultsCount(); position++)
+        // The row count is the longest discipline list, or the total at key 0 where this table
+        // shows it and it is longer, so every total winner gets a row.
+        for (int position = 0; position < (withTotal ? Math.Max(MaxResultsCount(), resultsOverallDictionary.GetValueOrDefault(0)?.Count ?? 0) : MaxResultsCount()); position++)
         {
             builder.OpenElement(11, "tr");
 
@@ -369,11 +370,13 @@ public class ResultsList : ComponentBase, IAsyncDisposable {
 
     /// <summary>
     /// async void, so nothing awaits completion. Overlapping triggers (first render, competition
-    /// change, hub message) can run concurrently against the same dictionaries.
+    /// change, hub message) wait for each other, so one load at a time writes the dictionaries.
     /// </summary>
     private async void LoadScores()
     {
-		
+        await loadLock.WaitAsync();
+        try
+        {
             // categories and disciplines are assigned before the dictionaries are filled, so a
             // render in between already passes the null check in RenderResults.
             categories = await CategoryService.GetAllCategoriesAsync(CompetitionState.SelectedCompetitionId);
@@ -399,10 +402,14 @@ public class ResultsList : ComponentBase, IAsyncDisposable {
 
 
 
-        // Required because nothing awaits this method, so the framework does not re-render on its
-        // own after the loads finish.
-        StateHasChanged();
-        
+            // Required because nothing awaits this method, so the framework does not re-render on
+            // its own after the loads finish.
+            StateHasChanged();
+        }
+        finally
+        {
+            loadLock.Release();
+        }
     }
 
     private string GetResultNameForDiscipline(int categoryId, int disciplineId, int position)
@@ -447,9 +454,8 @@ public class ResultsList : ComponentBase, IAsyncDisposable {
 
         foreach (var d in disciplines.Where(d => d.IsDividedToCategories == true))
         {
-            // The indexer throws if a divided discipline has no entry for this category. Every
-            // (category, discipline) pair must be loaded before this runs.
-            int count = resultsDictionary[(categoryId, d.Id)].Count;
+            // A (category, discipline) pair that is not loaded yet counts as empty.
+            int count = resultsDictionary.TryGetValue((categoryId, d.Id), out var results) ? results.Count : 0;
 
             if (count > maxResults)
             {
@@ -500,9 +506,8 @@ public class ResultsList : ComponentBase, IAsyncDisposable {
 
         foreach (var d in disciplines.Where(d => d.IsDividedToCategories == false))
         {
-            // The indexer throws if any undivided discipline has not been loaded into
-            // resultsOverallDictionary yet.
-            int count = resultsOverallDictionary[d.Id].Count;
+            // An undivided discipline that is not loaded yet counts as empty.
+            int count = resultsOverallDictionary.TryGetValue(d.Id, out var results) ? results.Count : 0;
 
             if (count > maxResults)
             {

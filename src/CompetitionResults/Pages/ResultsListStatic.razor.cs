@@ -32,6 +32,7 @@ namespace CompetitionResults.Pages
 		/// </summary>
 		private Dictionary<int, List<ResultDto>> resultsOverallDictionary = new();
 		private HubConnection _hubConnection;
+		private readonly SemaphoreSlim loadLock = new(1, 1);
 
 		protected override void BuildRenderTree(RenderTreeBuilder builder)
 		{
@@ -186,10 +187,10 @@ namespace CompetitionResults.Pages
 				content.CloseElement();
 
 				content.OpenElement(69, "tbody");
-				// The row count only considers the per-discipline overall lists, not the total
+				// The row count is the longest of the per-discipline overall lists and the total
 				// list at key 0. For example, with lists of 8 and 12 competitors and a total list
-				// of 15, only 12 rows render.
-				for (int position = 0; position < MaxResultsCount(); position++)
+				// of 15, 15 rows render.
+				for (int position = 0; position < Math.Max(MaxResultsCount(), resultsOverallDictionary.GetValueOrDefault(0)?.Count ?? 0); position++)
 				{
 					content.OpenElement(70, "tr");
 					content.OpenElement(71, "td");
@@ -375,33 +376,42 @@ namespace CompetitionResults.Pages
 
 		/// <summary>
 		/// The void return lets this method serve both as the OnCompetitionChanged handler and as
-		/// the Action given to InvokeAsync. Callers cannot await it.
+		/// the Action given to InvokeAsync. Callers cannot await it, so loads that overlap wait on
+		/// loadLock and run one at a time.
 		/// </summary>
 		private async void LoadScores()
 		{
-			categories = await CategoryService.GetAllCategoriesAsync(CompetitionState.SelectedCompetitionId);
-			disciplines = await DisciplineService.GetAllDisciplinesAsync(CompetitionState.SelectedCompetitionId);
+			await loadLock.WaitAsync();
+			try
+			{
+				categories = await CategoryService.GetAllCategoriesAsync(CompetitionState.SelectedCompetitionId);
+				disciplines = await DisciplineService.GetAllDisciplinesAsync(CompetitionState.SelectedCompetitionId);
 
-			// Results are fetched one at a time, with one call per category and split-discipline
-			// pair. The number of calls is the category count times the split-discipline count.
-			foreach (var category in categories)
-			{
-				foreach (var discipline in disciplines.Where(d => d.IsDividedToCategories == true))
+				// Results are fetched one at a time, with one call per category and split-discipline
+				// pair. The number of calls is the category count times the split-discipline count.
+				foreach (var category in categories)
 				{
-					resultsDictionary[(category.Id, discipline.Id)] = await ResultsService.GetResultsByCategoryAndDisciplineAsync(category.Id, discipline.Id, CompetitionState.SelectedCompetitionId);
+					foreach (var discipline in disciplines.Where(d => d.IsDividedToCategories == true))
+					{
+						resultsDictionary[(category.Id, discipline.Id)] = await ResultsService.GetResultsByCategoryAndDisciplineAsync(category.Id, discipline.Id, CompetitionState.SelectedCompetitionId);
+					}
 				}
+				foreach (var discipline in disciplines.Where(d => d.IsDividedToCategories == false))
+				{
+					// Entries are overwritten by discipline id. Keys from an earlier competition that
+					// are absent in the new one are not removed here.
+					resultsOverallDictionary[discipline.Id] = await ResultsService.GetResultsByDisciplineAsync(discipline.Id, CompetitionState.SelectedCompetitionId);
+				}
+				// Key 0 is reserved for the total list. The overall lookups pass 0 to reach it.
+				resultsOverallDictionary[0] = await ResultsService.GetResultsTotalAsync(CompetitionState.SelectedCompetitionId);
+				// The UI refreshes only once, after every list has loaded, so no partially filled
+				// tables are rendered.
+				StateHasChanged();
 			}
-			foreach (var discipline in disciplines.Where(d => d.IsDividedToCategories == false))
+			finally
 			{
-				// Entries are overwritten by discipline id. Keys from an earlier competition that
-				// are absent in the new one are not removed here.
-				resultsOverallDictionary[discipline.Id] = await ResultsService.GetResultsByDisciplineAsync(discipline.Id, CompetitionState.SelectedCompetitionId);
+				loadLock.Release();
 			}
-			// Key 0 is reserved for the total list. The overall lookups pass 0 to reach it.
-			resultsOverallDictionary[0] = await ResultsService.GetResultsTotalAsync(CompetitionState.SelectedCompetitionId);
-			// The UI refreshes only once, after every list has loaded, so no partially filled
-			// tables are rendered.
-			StateHasChanged();
 		}
 
 		private string GetResultNameForDiscipline(int categoryId, int disciplineId, int position)
@@ -448,9 +458,9 @@ namespace CompetitionResults.Pages
 
 			foreach (var discipline in disciplines.Where(d => d.IsDividedToCategories == true))
 			{
-				// The indexer expects an entry for every category and split-discipline pair.
-				// LoadScores stores one for each pair before calling StateHasChanged.
-				var competitorsCount = resultsDictionary[(categoryId, discipline.Id)].Count;
+				// A category and split-discipline pair that LoadScores has not stored yet counts
+				// as empty.
+				var competitorsCount = resultsDictionary.TryGetValue((categoryId, discipline.Id), out var competitors) ? competitors.Count : 0;
 				if (competitorsCount > maxCount)
 				{
 					maxCount = competitorsCount;
@@ -493,8 +503,7 @@ namespace CompetitionResults.Pages
 
 		/// <summary>
 		/// This returns the longest list among the overall disciplines, ignoring key 0. It returns
-		/// 0 when there are no overall disciplines, which leaves the overall tables with a header
-		/// and no rows.
+		/// 0 when there are no overall disciplines.
 		/// </summary>
 		private int MaxResultsCount()
 		{
@@ -502,9 +511,9 @@ namespace CompetitionResults.Pages
 
 			foreach (var discipline in disciplines.Where(d => d.IsDividedToCategories == false))
 			{
-				// The indexer expects LoadScores to have stored a list for every discipline with
-				// IsDividedToCategories false.
-				var competitorsCount = resultsOverallDictionary[discipline.Id].Count;
+				// A discipline with IsDividedToCategories false that LoadScores has not stored yet
+				// counts as empty.
+				var competitorsCount = resultsOverallDictionary.TryGetValue(discipline.Id, out var competitors) ? competitors.Count : 0;
 				if (competitorsCount > maxCount)
 				{
 					maxCount = competitorsCount;

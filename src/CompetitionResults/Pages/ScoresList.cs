@@ -174,9 +174,9 @@ public class ScoresList: ComponentBase, IDisposable
 		return null; // Return null if no points exist
 	}
 	
-	private void EditScores(Thrower thrower)
+	private async Task EditScores(Thrower thrower)
 	{
-		scoreEditModal.Open(thrower.Id); // Pass throwerId to the modal
+		await scoreEditModal.Open(thrower.Id); // Pass throwerId to the modal
 	}
 
 	private async Task SaveScores(ScoreEditModal.ThrowerScores throwerScores)

@@ -32,19 +32,19 @@ public class ThrowersList : ComponentBase, IDisposable
     private Thrower selectedThrower = new Thrower();
     
     // Dictionary of Category Name -> Count of Throwers
-    private Dictionary<string, int> categoriesDict;
+    private Dictionary<string, int> categoriesDict = new Dictionary<string, int>();
 
     // Total unique nationalities
     private int countryCount;
 
     // Country flags list
-    private List<string> countryFlags;
+    private List<string> countryFlags = new List<string>();
     
     // Total campers
     private int campersCount;
     
     // T-shirt size dictionary
-    private Dictionary<string, int> tshirtDict;
+    private Dictionary<string, int> tshirtDict = new Dictionary<string, int>();
     
     private ThrowerEditModal throwerEditModal; // Reference to ThrowerEditModal
 
@@ -252,8 +252,8 @@ public class ThrowersList : ComponentBase, IDisposable
             .Where(g => g.Key != null)
             .ToDictionary(g => g.Key, g => g.Count());
 
-        // Count how many unique nationalities we have
-        countryCount = throwers.GroupBy(t => t.Nationality).Count();
+        // Count how many unique nationalities we have, ignoring case as the flags below do
+        countryCount = throwers.GroupBy(t => t.Nationality.ToLowerInvariant()).Count();
 
         // Extract distinct nationalities as lowercase strings (to reference flagcdn codes)
         countryFlags = throwers

@@ -22,9 +22,9 @@ namespace CompetitionResults.Shared
 
 		protected override async Task OnInitializedAsync()
 		{
-			// This starts the dialog on an empty competition with Id 0, which makes a save without
-			// a passed-in Category an add.
-			_competition = new();
+			// This starts the dialog on an empty competition with Id 0 when no Category was passed
+			// in, which makes such a save an add; a passed-in Category is kept.
+			_competition ??= new();
 		}
 
 		[Inject]

@@ -6,7 +6,7 @@ using Microsoft.AspNetCore.Components.Web;
 
 namespace CompetitionResults.Shared
 {
-    public class ScoreEditModal : ComponentBase
+    public class ScoreEditModal : ComponentBase, IDisposable
     {
         [Inject]
         private CompetitionStateService CompetitionState { get; set; }
@@ -125,8 +125,7 @@ namespace CompetitionResults.Shared
 
         protected override async Task OnInitializedAsync()
         {
-            // Re-renders whenever the selected competition changes; the handler is never removed
-            // in this class.
+            // Re-renders whenever the selected competition changes; Dispose removes the handler.
             CompetitionState.OnCompetitionChanged += StateHasChanged;
             thrower = new Thrower();
             EditableScores = new List<EditableScore>();
@@ -134,12 +133,14 @@ namespace CompetitionResults.Shared
         }
 
         /// <summary>
-        /// Fire-and-forget async; the awaits complete after the caller returns, and the dialog only
-        /// shows once all three loads finish. An exception here is not observed by the caller.
+        /// The caller awaits this, so an exception here reaches it; the dialog only shows once all
+        /// three loads finish, and stays closed for a thrower deleted since the list was loaded.
         /// </summary>
-        public async void Open(int throwerId)
+        public async Task Open(int throwerId)
         {
-            thrower = await ThrowerService.GetThrowerByIdAsync(throwerId);
+            var found = await ThrowerService.GetThrowerByIdAsync(throwerId);
+            if (found == null) return;
+            thrower = found;
             disciplines = await DisciplineService.GetAllDisciplinesAsync(CompetitionState.SelectedCompetitionId);
             var scores = await ResultService.GetScoresByThrowerIdAsync(thrower.Id, CompetitionState.SelectedCompetitionId);
             // Rebuilds the list in place from the current competition's disciplines, so a
@@ -168,17 +169,22 @@ namespace CompetitionResults.Shared
             OnClose.InvokeAsync();
         }
 
-        private void SaveChanges()
+        private async Task SaveChanges()
         {
             var throwerScores = new ThrowerScores
             {
                 ThrowerId = thrower.Id,
                 Scores = EditableScores.ToDictionary(es => es.DisciplineId, es => es.Score)
             };
-            // Not awaited; Close runs straight after, without waiting for the parent's save to
-            // finish.
-            OnSave.InvokeAsync(throwerScores);
+            // Close runs only after the parent's save has finished, so a failed save leaves the
+            // dialog open.
+            await OnSave.InvokeAsync(throwerScores);
             Close();
+        }
+
+        public void Dispose()
+        {
+            CompetitionState.OnCompetitionChanged -= StateHasChanged;
         }
 
         public class EditableScore
