@@ -1,7 +1,10 @@
 using Bunit;
 using Bunit.TestDoubles;
 using CompetitionResults.Data;
+using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -55,7 +58,8 @@ namespace CompetitionResults.Tests
 
     /// <summary>
     /// Renders the app's pages with its own services, one circuit's scope, and a signed-in user
-    /// whose roles each test sets.
+    /// whose roles each test sets; the app listens on a free port, where the result pages reach
+    /// its hub.
     /// </summary>
     public abstract class PageTest : BunitContext
     {
@@ -65,8 +69,10 @@ namespace CompetitionResults.Tests
         protected PageTest()
         {
             DefaultWaitTimeout = TimeSpan.FromSeconds(10);
+            App.UseKestrel(0);
             Services.AddScoped<UserIdStateService>();
             Services.AddFallbackServiceProvider(App.Services.CreateScope().ServiceProvider);
+            Services.AddSingleton<NavigationManager>(new ServerNavigation(App.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First() + "/"));
             JSInterop.Mode = JSRuntimeMode.Loose;
             Auth = AddAuthorization();
         }
@@ -84,6 +90,11 @@ namespace CompetitionResults.Tests
         {
             base.Dispose(disposing);
             App.Dispose();
+        }
+
+        private sealed class ServerNavigation : NavigationManager
+        {
+            public ServerNavigation(string baseUri) => Initialize(baseUri, baseUri);
         }
     }
 }

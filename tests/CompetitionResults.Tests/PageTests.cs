@@ -1,6 +1,7 @@
 using Bunit;
 using CompetitionResults.Data;
 using CompetitionResults.Pages;
+using CompetitionResults.Shared;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -201,6 +202,138 @@ namespace CompetitionResults.Tests
             cut.Find("button:nth-of-type(3)").Click();
 
             cut.WaitForAssertion(async () => Assert.Empty(await App.Get<CompetitionService>().GetAllCompetitionsAsync()));
+        }
+
+        private async Task<ApplicationUser> AddUserAsync(string name, params string[] roles)
+        {
+            var users = Services.GetRequiredService<UserManager<ApplicationUser>>();
+            var roleManager = Services.GetRequiredService<RoleManager<IdentityRole>>();
+            var user = new ApplicationUser { UserName = name, Email = name, DomainName = "" };
+            await users.CreateAsync(user, "Secret123!");
+            foreach (var role in roles)
+            {
+                if (!await roleManager.RoleExistsAsync(role)) await roleManager.CreateAsync(new IdentityRole(role));
+                await users.AddToRoleAsync(user, role);
+            }
+            return user;
+        }
+
+        [Fact]
+        public async Task ManagerSeesTheUsersOfTheirDomainWithoutTheAdmins()
+        {
+            await AddUserAsync("admin@results.example", "Admin");
+            await AddUserAsync("manager@results.example", "Manager");
+            await AddUserAsync("thrower@results.example", "User");
+            SignIn("manager@results.example", "Manager");
+            var cut = Render<Administration>();
+
+            cut.WaitForAssertion(() => Assert.Contains("thrower@results.example", cut.Find("tbody").TextContent));
+            Assert.DoesNotContain("admin@results.example", cut.Find("tbody").TextContent);
+        }
+
+        [Fact]
+        public async Task AnAdminWhoIsAlsoAUserKeepsEveryRoleAndEditsShowTheHighestRole()
+        {
+            await AddUserAsync("admin@results.example", "Admin", "User");
+            await AddUserAsync("viewer@results.example");
+            SignIn("admin@results.example", "Admin", "User");
+            var cut = Render<Administration>();
+
+            cut.WaitForAssertion(() => Assert.Equal(2, cut.FindAll("tbody tr").Count));
+            var rows = cut.FindAll("tbody tr");
+            rows.Single(r => r.TextContent.Contains("admin@")).QuerySelector("button")!.Click();
+            cut.WaitForAssertion(() => Assert.Equal("Admin", cut.Find("select").GetAttribute("value")));
+            Assert.Equal(["Viewer", "User", "Manager", "Admin"], cut.FindAll("option").Select(o => o.TextContent));
+            cut.Find("button.close").Click();
+            cut.FindAll("tbody tr").Single(r => r.TextContent.Contains("viewer@")).QuerySelector("button")!.Click();
+            cut.WaitForAssertion(() => Assert.Equal("Viewer", cut.Find("select").GetAttribute("value")));
+            cut.Find(".modal button.btn-primary").Click();
+
+            var users = Services.GetRequiredService<UserManager<ApplicationUser>>();
+            cut.WaitForAssertion(() => Assert.Empty(cut.FindAll(".modal")));
+            Assert.Empty(await users.GetRolesAsync((await users.FindByNameAsync("viewer@results.example"))!));
+        }
+
+        [Fact]
+        public async Task CompetitionPassedToTheModalIsEditedAndUpdated()
+        {
+            var cup = await App.AddCompetitionAsync("Cup");
+            var cut = Render<CompetitionEditModal>(parameters => parameters.Add(p => p.Category, cup));
+
+            await cut.InvokeAsync(() => cut.Instance.Open());
+            Assert.Equal("Cup", cut.Find("#name").GetAttribute("value"));
+            cut.Find("#name").Change("Winter Cup");
+            cut.Find("button[type=submit]").Click();
+
+            cut.WaitForAssertion(async () => Assert.Equal(["Winter Cup"], (await App.Get<CompetitionService>().GetAllCompetitionsAsync()).Select(c => c.Name)));
+        }
+
+        [Fact]
+        public async Task ScoresOfAThrowerDeletedElsewhereAreNotShownAsSavedNorOpened()
+        {
+            var open = await App.AddCompetitionAsync("Open");
+            await App.AddDisciplineAsync(open.Id, "Axe");
+            var jan = await App.AddThrowerAsync(open.Id, "Jan");
+            var eva = await App.AddThrowerAsync(open.Id, "Eva");
+            State.SelectedCompetitionId = open.Id;
+            SignIn("u1", "User");
+            var cut = Render<ScoresList>();
+
+            cut.WaitForAssertion(() => Assert.Equal(2, cut.FindAll("tbody tr").Count));
+            await App.Get<ThrowerService>().DeleteThrowerAsync(jan.Id);
+            cut.FindAll("tbody tr").Single(r => r.TextContent.Contains("Jan")).QuerySelector("button")!.Click();
+            // The dialog stays closed and still renders, as it does on the next competition change.
+            cut.FindComponent<ScoreEditModal>().Render();
+            Assert.Empty(cut.FindAll(".modal.show"));
+
+            cut.FindAll("tbody tr").Single(r => r.TextContent.Contains("Eva")).QuerySelector("button")!.Click();
+            cut.WaitForElement(".modal.show input[type=number]").Change("7");
+            await App.Get<ThrowerService>().DeleteThrowerAsync(eva.Id);
+            Assert.ThrowsAny<Exception>(() => cut.Find(".modal.show .btn-primary").Click());
+            Assert.NotEmpty(cut.FindAll(".modal.show"));
+        }
+
+        [Fact]
+        public async Task ResultCardsShowTheTotalWinnerAndFollowACompetitionChangeFromACategoryView()
+        {
+            var open = await App.AddCompetitionAsync("Open");
+            var men = await App.AddCategoryAsync(open.Id, "Men");
+            var axe = await App.AddDisciplineAsync(open.Id, "Axe", divided: true);
+            var jan = await App.AddThrowerAsync(open.Id, "Jan", men.Id);
+            await App.Get<ResultService>().UpdateScoresAsync(open.Id, jan.Id, new() { [axe.Id] = 10 });
+            var cup = await App.AddCompetitionAsync("Cup");
+            await App.AddDisciplineAsync(cup.Id, "Knife", divided: true);
+            await App.AddDisciplineAsync(cup.Id, "Star");
+            State.SelectedCompetitionId = open.Id;
+            SignIn("u1", "User");
+            var cut = Render<Results>();
+
+            cut.WaitForAssertion(() => Assert.Contains("Jan S", cut.Find("#resultsOfGame").TextContent));
+            // Clicked on the renderer's thread, so no render that the hub's start brings comes
+            // between finding the button and clicking it.
+            await cut.InvokeAsync(() => cut.FindAll("button").Single(b => b.TextContent == "Men Axe").Click());
+            cut.WaitForAssertion(() => Assert.Contains("Men Axe", cut.Find("#resultsOfGame h3").TextContent));
+            await cut.InvokeAsync(() => State.SelectedCompetitionId = cup.Id);
+
+            cut.WaitForAssertion(() => Assert.Contains(cut.FindAll("button"), b => b.TextContent == "Star"));
+        }
+
+        [Fact]
+        public async Task TotalWinnerColumnsListEveryThrowerWhenAllDisciplinesAreSplit()
+        {
+            var open = await App.AddCompetitionAsync("Open");
+            var men = await App.AddCategoryAsync(open.Id, "Men");
+            var axe = await App.AddDisciplineAsync(open.Id, "Axe", divided: true);
+            var jan = await App.AddThrowerAsync(open.Id, "Jan", men.Id);
+            await App.Get<ResultService>().UpdateScoresAsync(open.Id, jan.Id, new() { [axe.Id] = 10 });
+            State.SelectedCompetitionId = open.Id;
+            SignIn("u1", "User");
+
+            var live = Render<ResultsList>();
+            var printable = Render<ResultsListStatic>();
+
+            live.WaitForAssertion(() => Assert.Contains("Jan S", live.FindAll("table").Last().TextContent));
+            printable.WaitForAssertion(() => Assert.Contains("Jan S", printable.Find("#resultContent").TextContent));
         }
     }
 }
