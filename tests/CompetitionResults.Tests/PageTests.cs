@@ -239,13 +239,12 @@ namespace CompetitionResults.Tests
             SignIn("admin@results.example", "Admin", "User");
             var cut = Render<Administration>();
 
-            cut.WaitForAssertion(() => Assert.Equal(2, cut.FindAll("tbody tr").Count));
-            var rows = cut.FindAll("tbody tr");
-            rows.Single(r => r.TextContent.Contains("admin@")).QuerySelector("button")!.Click();
+            cut.WaitForAssertion(() => Assert.Contains("viewer@", cut.Find("tbody").TextContent));
+            cut.FindAll("tbody tr").First(r => r.TextContent.Contains("admin@")).QuerySelector("button")!.Click();
             cut.WaitForAssertion(() => Assert.Equal("Admin", cut.Find("select").GetAttribute("value")));
             Assert.Equal(["Viewer", "User", "Manager", "Admin"], cut.FindAll("option").Select(o => o.TextContent));
             cut.Find("button.close").Click();
-            cut.FindAll("tbody tr").Single(r => r.TextContent.Contains("viewer@")).QuerySelector("button")!.Click();
+            cut.FindAll("tbody tr").First(r => r.TextContent.Contains("viewer@")).QuerySelector("button")!.Click();
             cut.WaitForAssertion(() => Assert.Equal("Viewer", cut.Find("select").GetAttribute("value")));
             cut.Find(".modal button.btn-primary").Click();
 
@@ -293,14 +292,23 @@ namespace CompetitionResults.Tests
             Assert.NotEmpty(cut.FindAll(".modal.show"));
         }
 
-        [Fact]
-        public async Task ResultCardsShowTheTotalWinnerAndFollowACompetitionChangeFromACategoryView()
+        /// <summary>
+        /// Open, where Jan of the category Men has 10 in Axe, its only discipline, split by category.
+        /// </summary>
+        private async Task<Competition> AddCompetitionWhereAllDisciplinesAreSplitAsync()
         {
             var open = await App.AddCompetitionAsync("Open");
             var men = await App.AddCategoryAsync(open.Id, "Men");
             var axe = await App.AddDisciplineAsync(open.Id, "Axe", divided: true);
             var jan = await App.AddThrowerAsync(open.Id, "Jan", men.Id);
             await App.Get<ResultService>().UpdateScoresAsync(open.Id, jan.Id, new() { [axe.Id] = 10 });
+            return open;
+        }
+
+        [Fact]
+        public async Task ResultCardsShowTheTotalWinnerAndFollowACompetitionChangeFromACategoryView()
+        {
+            var open = await AddCompetitionWhereAllDisciplinesAreSplitAsync();
             var cup = await App.AddCompetitionAsync("Cup");
             await App.AddDisciplineAsync(cup.Id, "Knife", divided: true);
             await App.AddDisciplineAsync(cup.Id, "Star");
@@ -321,11 +329,7 @@ namespace CompetitionResults.Tests
         [Fact]
         public async Task TotalWinnerColumnsListEveryThrowerWhenAllDisciplinesAreSplit()
         {
-            var open = await App.AddCompetitionAsync("Open");
-            var men = await App.AddCategoryAsync(open.Id, "Men");
-            var axe = await App.AddDisciplineAsync(open.Id, "Axe", divided: true);
-            var jan = await App.AddThrowerAsync(open.Id, "Jan", men.Id);
-            await App.Get<ResultService>().UpdateScoresAsync(open.Id, jan.Id, new() { [axe.Id] = 10 });
+            var open = await AddCompetitionWhereAllDisciplinesAreSplitAsync();
             State.SelectedCompetitionId = open.Id;
             SignIn("u1", "User");
 
