@@ -257,7 +257,7 @@ namespace CompetitionResults.Tests
         public async Task CompetitionPassedToTheModalIsEditedAndUpdated()
         {
             var cup = await App.AddCompetitionAsync("Cup");
-            var cut = Render<CompetitionEditModal>(parameters => parameters.Add(p => p.Category, cup));
+            var cut = Render<CompetitionEditModal>(parameters => parameters.Add(p => p.Competition, cup));
 
             await cut.InvokeAsync(() => cut.Instance.Open());
             Assert.Equal("Cup", cut.Find("#name").GetAttribute("value"));

@@ -53,7 +53,7 @@ namespace CompetitionResults.Pages
 
             builder.OpenComponent<CompetitionEditModal>(8);
             builder.AddComponentParameter(9, "OnClose", EventCallback.Factory.Create(this, HandleModalClose));
-            builder.AddComponentParameter(10, "Category", currentCompetition);
+            builder.AddComponentParameter(10, "Competition", currentCompetition);
             builder.AddComponentParameter(11, "OnFormSubmit", EventCallback.Factory.Create(this, HandleFormSubmit));
             builder.AddComponentReferenceCapture(12, modal => competitionEditModal = (CompetitionEditModal)modal);
             builder.CloseComponent();

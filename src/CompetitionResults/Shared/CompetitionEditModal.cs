@@ -22,8 +22,8 @@ namespace CompetitionResults.Shared
 
 		protected override async Task OnInitializedAsync()
 		{
-			// This starts the dialog on an empty competition with Id 0 when no Category was passed
-			// in, which makes such a save an add; a passed-in Category is kept.
+			// This starts the dialog on an empty competition with Id 0 when no Competition was
+			// passed in, which makes such a save an add; a passed-in Competition is kept.
 			_competition ??= new();
 		}
 
@@ -32,7 +32,7 @@ namespace CompetitionResults.Shared
 		private Data.Competition _competition = null!;
 
 		[Parameter]
-		public Data.Competition Category
+		public Data.Competition Competition
 		{
 			get { return _competition; }
 			set
@@ -108,7 +108,7 @@ namespace CompetitionResults.Shared
 			// The EditForm validates the competition with its data annotations, and
 			// HandleValidSubmit only runs when they pass; otherwise the summary lists the errors.
 			builder.OpenComponent<EditForm>(7);
-			builder.AddComponentParameter(8, "Model", (object)_competition);
+			builder.AddComponentParameter(8, "Model", _competition);
 			builder.AddComponentParameter(9, "OnValidSubmit", EventCallback.Factory.Create<EditContext>(this, HandleValidSubmit));
 			// Every input gets Value, ValueChanged and ValueExpression; the expression names the
 			// field the validator attaches its messages to, and ValueChanged writes the edit back
