@@ -24,10 +24,10 @@ namespace CompetitionResults.Pages
         [Parameter]
         public int? CompetitionId { get; set; }
 
-        private List<Competition>? competitions = null!;
+        private List<Competition>? competitions;
         private Thrower selectedThrower = new();
 
-        private ThrowerRegistrationModal? throwerRegistrationModal = null!;
+        private ThrowerRegistrationModal? throwerRegistrationModal;
 
         private List<Thrower>? throwers = null;
         private Dictionary<string, int> categoriesDict = [];
@@ -35,7 +35,7 @@ namespace CompetitionResults.Pages
         private List<string> countryFlags = [];
         private int campersCount = 0;
         private Dictionary<string, int> tshirtDict = [];
-        private string? competitionDesc = null!;
+        private string? competitionDesc;
 
         protected override void BuildRenderTree(RenderTreeBuilder builder)
         {
@@ -45,9 +45,9 @@ namespace CompetitionResults.Pages
             builder.CloseElement();
 
             builder.OpenComponent<ThrowerRegistrationModal>(3);
-            builder.AddComponentParameter(4, "OnClose", EventCallback.Factory.Create(this, new Func<Task>(HandleModalClose)));
+            builder.AddComponentParameter(4, "OnClose", EventCallback.Factory.Create(this, HandleModalClose));
             builder.AddComponentParameter(5, "Thrower", selectedThrower);
-            builder.AddComponentParameter(6, "OnFormSubmit", EventCallback.Factory.Create(this, new Func<Task>(HandleFormSubmit)));
+            builder.AddComponentParameter(6, "OnFormSubmit", EventCallback.Factory.Create(this, HandleFormSubmit));
             // The reference is assigned when the component is rendered, so
             // throwerRegistrationModal is only usable after the first render; AddNew relies on
             // that when it calls Open.
@@ -211,8 +211,7 @@ namespace CompetitionResults.Pages
             {
                 CompetitionState.SelectedCompetitionId = CompetitionId.Value;
             }
-            else
-            if (competitions != null && competitions.Count > 0 && CompetitionState.SelectedCompetitionId == 0)
+            else if (competitions != null && competitions.Count > 0 && CompetitionState.SelectedCompetitionId == 0)
             {
                 CompetitionState.SelectedCompetitionId = competitions[0].Id;
             }
@@ -270,10 +269,9 @@ namespace CompetitionResults.Pages
         {
             // New throwers start with nationality "CZ" and the currently selected competition.
             selectedThrower = new Thrower() { Nationality = "CZ", CompetitionId = CompetitionState.SelectedCompetitionId };
-            var thrower = selectedThrower;
             // The first category returned is preselected; with no categories the id falls back to
             // 0.
-            thrower.CategoryId = (await CategoryService.GetAllCategoriesAsync(CompetitionState.SelectedCompetitionId)).FirstOrDefault()?.Id ?? 0;
+            selectedThrower.CategoryId = (await CategoryService.GetAllCategoriesAsync(CompetitionState.SelectedCompetitionId)).FirstOrDefault()?.Id ?? 0;
             // Open is called after the await, and the new selectedThrower reaches the modal as a
             // parameter only on the re-render requested next.
             throwerRegistrationModal!.Open();

@@ -279,13 +279,9 @@ public class ThrowersList : ComponentBase, IDisposable
 			Nationality = "CZ",
 			CompetitionId = CompetitionState.SelectedCompetitionId
 		};
-		// newThrower points to the same object as selectedThrower, so setting the category here
-		// also changes what the modal receives.
-		var newThrower = selectedThrower;
 		// Defaults to the first category of the competition, or to 0 when the competition has
 		// none.
-		newThrower.CategoryId = (await CategoryService.GetAllCategoriesAsync(CompetitionState.SelectedCompetitionId)).FirstOrDefault()?.Id ??
-		                        0;
+		selectedThrower.CategoryId = (await CategoryService.GetAllCategoriesAsync(CompetitionState.SelectedCompetitionId)).FirstOrDefault()?.Id ?? 0;
 		throwerEditModal.Open();
 		// A re-render is needed so the modal receives the new selectedThrower set above.
 		StateHasChanged();
