@@ -25,7 +25,7 @@ namespace CompetitionResults.Pages
 		/// LoadScores fills one entry for every category paired with every discipline where
 		/// IsDividedToCategories is true.
 		/// </summary>
-		private Dictionary<(int CategoryId, int disciplineId), List<ResultDto>> resultsDictionary = new();
+		private Dictionary<(int categoryId, int disciplineId), List<ResultDto>> resultsDictionary = new();
 		/// <summary>
 		/// Results for disciplines not split by category, keyed by discipline id. Key 0 holds the
 		/// total-winner list from GetResultsTotalAsync, which the Total Winner column reads.

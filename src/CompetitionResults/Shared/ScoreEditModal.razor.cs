@@ -53,9 +53,6 @@ namespace CompetitionResults.Shared
             builder.OpenElement(16, "button");
             builder.AddAttribute(17, "type", "button");
             builder.AddAttribute(18, "class", "btn-close");
-            // Sequence numbers are fixed per source position, not per item; the loop reuses 25 to
-            // 36 for every discipline, which the diff accepts because they repeat in the same
-            // order.
             builder.AddAttribute(19, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, Close));
             builder.CloseElement();
             builder.CloseElement();
@@ -68,6 +65,9 @@ namespace CompetitionResults.Shared
             builder.AddAttribute(24, "class", "form-grid");
             if (EditableScores != null)
             {
+                // Sequence numbers are fixed per source position, not per item; the loop reuses 25 to
+                // 36 for every discipline, which the diff accepts because they repeat in the same
+                // order.
                 foreach (var score in EditableScores)
                 {
                     builder.OpenElement(25, "div");
